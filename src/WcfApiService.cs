@@ -375,6 +375,7 @@ namespace WcfServiceLibrary
 					Helper.Validate(item);
 					Cache.Add(culture, Helper.PathAdd(path, item.Id), item);
 				}
+				if (filter == ItemType.All) Cache.AddListing(culture, path);
 
 				return (Response<Item[]>)OnResponse(response, path);
 			}
