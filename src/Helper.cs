@@ -121,13 +121,10 @@ namespace WcfServiceLibrary
                 return path;
         }
 
-        /// <summary>
-        /// The index argument is ignored; the segment always goes to the front.
-        /// </summary>
         public static string[] PathInsert(string[] path, string add, int index = 0)
         {
             List<string> l = path.ToList();
-            l.Insert(0, add);
+            l.Insert(index, add);
             return l.ToArray();
         }
 

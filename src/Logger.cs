@@ -24,6 +24,7 @@ namespace WcfServiceLibrary
         public Logger()
         {
             Date = DateTime.Now.ToString("dd.MM.yyyy");
+            WriteToFile = true;
         }
 
         private string GetPath(string name)
@@ -54,7 +55,8 @@ namespace WcfServiceLibrary
             {
                 if (WriteToConsole)
                 {
-                    AllocConsole();
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                        AllocConsole();
                     Console.WriteLine(String.Format("{0} {1} {2}", DateTime.Now.ToString("mm:ss"), !String.IsNullOrEmpty(LogId) ? String.Format("[{0}]", LogId) : "", text));
                 }
                 if (WriteToFile)

@@ -96,23 +96,23 @@ namespace WcfServiceLibrary
                 throw new AbortException();
             var reader = new BinaryReader(pipe);
             int read = 0;
-            // Finishes a Data packet left partly read by the previous call before parsing the next
-            // packet type.
-            if (leftRead > 0)
-            {
-                int r = pipe.Read(buffer, offset + read, Math.Min(leftRead, count - read));
-                read += r;
-                position += r;
-                leftRead -= r;
-            }
             while (read != count)
             {
+                // Finishes a Data packet left partly read before parsing the next packet type.
+                if (leftRead > 0)
+                {
+                    int r = pipe.Read(buffer, offset + read, Math.Min(leftRead, count - read));
+                    read += r;
+                    position += r;
+                    leftRead -= r;
+                    continue;
+                }
                 var type = (PacketType)reader.ReadInt32();
                 switch (type)
                 {
                     case PacketType.EOF:
-                        // EOF returns what has been read so far. EOF is not set here, so a later
-                        // read parses the pipe again.
+                        // EOF returns what has been read so far, and every later read returns 0.
+                        EOF = true;
                         return read;
                     case PacketType.Abort:
                         Aborted = true;
@@ -121,13 +121,9 @@ namespace WcfServiceLibrary
                         length = reader.ReadInt64();
                         break;
                     case PacketType.Data:
-                        int size = reader.ReadInt32();
-                        int r = pipe.Read(buffer, offset + read, Math.Min(size, count - read));
-                        read += r;
-                        position += r;
-                        // Remaining bytes of this packet that did not fit into count are kept for
-                        // the next Read.
-                        leftRead = size - r;
+                        // The packet's bytes are read at the top of the loop, and what does not fit
+                        // into count is kept for the next Read.
+                        leftRead = reader.ReadInt32();
                         break;
                     case PacketType.Error:
                         int jsonSize = reader.ReadInt32();
