@@ -87,7 +87,8 @@ namespace WcfServiceLibrary.Services
 
 		protected Response<Stream> OpenStream(string op, params string[] args)
 		{
-			return new Response<Stream> { Result = Helper.OpenStreamUrl(Url(op, args), cookie) };
+			using (var stream = Helper.OpenStreamUrl(Url(op, args), cookie))
+				return new Response<Stream> { Result = ZoneramaLib.FileHelper.ReadStream(stream, 0, 0) };
 		}
 
 		public virtual Response OnError(Exception error, string[] path)
