@@ -105,6 +105,8 @@ namespace WcfServiceLibrary
                     read += r;
                     position += r;
                     leftRead -= r;
+                    if (r == 0)
+                        throw new EndOfStreamException();
                     continue;
                 }
                 var type = (PacketType)reader.ReadInt32();

@@ -214,7 +214,6 @@ namespace WcfServiceLibrary.Tests
 			Assert.True(client.BeginTrans(folder, TransType.Optimistic).IsOK);
 			client.CreateFolder(folder, "three");
 			Assert.True(client.Rollback(folder).IsOK);
-			client.RemoveFromCache(folder);
 			Assert.Equal(new[] { "one", "two" }, Names(folder));
 		}
 

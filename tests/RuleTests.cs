@@ -131,6 +131,13 @@ namespace WcfServiceLibrary.Tests
 			var abort = Pipe((pipe, writer) => writer.Write((int)PipeStream.PacketType.Abort));
 			Assert.Throws<AbortException>(() => abort.Read(new byte[4], 0, 4));
 			Assert.Throws<AbortException>(() => abort.Read(new byte[4], 0, 4));
+			var truncated = Pipe((pipe, writer) =>
+			{
+				writer.Write((int)PipeStream.PacketType.Data);
+				writer.Write(10);
+				writer.Write(new byte[3]);
+			});
+			Assert.Throws<EndOfStreamException>(() => truncated.Read(new byte[10], 0, 10));
 		}
 
 		[Fact]
