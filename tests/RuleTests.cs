@@ -214,7 +214,7 @@ namespace WcfServiceLibrary.Tests
 			var e = Assert.ThrowsAny<WebException>(() => cloud.Get(new[] { "1" }));
 			Assert.Equal(ErrorCode.NetworkError, cloud.OnError(e, new[] { "1" }).Error.Code);
 			Assert.Null(cloud.OnError(new Exception(), new[] { "1" }));
-			var service = new CloudService("token1", "en-US", new Logger(), "device1", false);
+			var service = new CloudService("token2", "en-US", new Logger(), "device1", false);
 			Assert.Equal(ErrorCode.NotFound, service.Get(new[] { "404" }).Error.Code);
 			Assert.Equal(CanDoIt.No, service.CanCopy(new[] { "1" }, new string[0], true).Result);
 			Assert.True(service.BeginTrans(TransType.Optimistic).IsOK);
