@@ -238,7 +238,8 @@ namespace WcfServiceLibrary.Tests
 		[Fact]
 		public void MobilePhotos()
 		{
-			Helper.Upload(Servers.Stubs + "znrm_mobile_photos/file?path=&name=phone.jpg&offset=0&eof=True&token=token2", Servers.Jpeg(20, 10), Servers.Jpeg(20, 10).Length);
+			var jpeg = Servers.Jpeg(20, 10);
+			Helper.Upload(Servers.Stubs + "znrm_mobile_photos/file?path=&name=phone.jpg&offset=0&eof=True&token=token2", jpeg, jpeg.Length);
 			Dispose();
 			var other = client = Servers.Client("token2");
 			var photo = other.Enum(new[] { "znrm_mobile_photos" }, ItemType.All).Result.Single();

@@ -5,7 +5,7 @@ namespace WcfServiceLibrary.Services
 	public class CloudService : WebService
 	{
 		public CloudService(string accessToken, string culture, Logger log, string deviceId, bool develop)
-			: base("cloud", accessToken, culture, log, develop)
+			: base("cloud", accessToken, culture, develop)
 		{
 			query += "&device=" + Uri.EscapeDataString(deviceId ?? "");
 		}

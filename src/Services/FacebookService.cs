@@ -3,7 +3,7 @@ namespace WcfServiceLibrary.Services
 	public class FacebookService : WebService
 	{
 		public FacebookService(string accessToken, QuaretixAccount account, string culture, Logger log)
-			: base("fb", accessToken, culture, log, false)
+			: base("fb", accessToken, culture, false)
 		{
 		}
 	}

@@ -17,19 +17,17 @@ namespace WcfServiceLibrary.Services
 	{
 		protected string baseUrl;
 		protected string query;
-		protected Logger Log;
 		private string cookie;
 		private CookieContainer cookies = new CookieContainer();
 		private bool closed;
 
 		public TransType? Transaction { get; private set; }
 
-		protected WebService(string id, string accessToken, string culture, Logger log, bool develop)
+		protected WebService(string id, string accessToken, string culture, bool develop)
 		{
 			var settings = ConfigurationManager.AppSettings;
 			baseUrl = (develop && settings[id + ".develop"] != null ? settings[id + ".develop"] : settings[id]).TrimEnd('/') + "/";
 			query = "?culture=" + Uri.EscapeDataString(culture);
-			Log = log;
 			cookie = "token=" + accessToken;
 			cookies.Add(new Uri(baseUrl), new Cookie("token", accessToken, "/"));
 		}

@@ -5,7 +5,7 @@ namespace WcfServiceLibrary.Services
 	public class ZoneramaService : WebService
 	{
 		public ZoneramaService(string accessToken, QuaretixAccount account, string culture, Logger log, bool develop)
-			: base("znrm", accessToken, culture, log, develop)
+			: base("znrm", accessToken, culture, develop)
 		{
 		}
 
