@@ -30,9 +30,29 @@ namespace WcfServiceLibrary.Tests
 		{
 			var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max };
 			var client = new ChannelFactory<IWcfApiService>(binding, Address).CreateChannel();
+			// Mono's NetTcp listener now and then loses a new connection, whose opening then hangs or is reset:
+			// such a channel is aborted and a new one opened.
+			for (int attempt = 1; !Opened((IClientChannel)client, attempt); attempt++)
+				client = new ChannelFactory<IWcfApiService>(binding, Address).CreateChannel();
 			if (token != null)
 				Assert.True(client.Init("en-US", token, "device1", "log1", false).IsOK);
 			return client;
+		}
+
+		private static bool Opened(IClientChannel channel, int attempt)
+		{
+			var open = System.Threading.Tasks.Task.Run(() => channel.Open());
+			try
+			{
+				if (open.Wait(5000))
+					return true;
+			}
+			catch (AggregateException) when (attempt < 3)
+			{
+			}
+			Assert.True(attempt < 3);
+			channel.Abort();
+			return false;
 		}
 
 		/// <summary>

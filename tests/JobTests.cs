@@ -233,6 +233,20 @@ namespace WcfServiceLibrary.Tests
 			new WebClient().DownloadData(response.OpenUrl.Url);
 			client.OnAuthorize(new[] { "fb" });
 			Assert.True(client.Enum(new[] { "fb" }, ItemType.All).IsOK);
+			var first = client.GetChanges(null, 0, ItemType.All).ChangeNumber;
+			client.RefreshAuthorization();
+			Assert.Contains(client.GetChanges(new[] { "fb" }, first + 1, ItemType.All).Result, a => a.ChangeType == ChangeType.Unknown && a.Path.SequenceEqual(new[] { "fb" }));
+			Assert.True(client.Enum(new[] { "fb" }, ItemType.All).IsOK);
+		}
+
+		[Fact]
+		public void Icons()
+		{
+			Assert.Equal(new System.Drawing.Size(1, 1), Servers.ImageSize(client.GetIconStream("resx:cloud").Result));
+			var jpeg = Servers.Jpeg(3, 2);
+			var id = client.CreateFile(new[] { "cloud" }, "icon.jpg", jpeg).Result.Id;
+			Assert.Equal(jpeg, client.GetIconStream(Servers.Stubs + "cloud/stream?token=token1&path=" + id).Result);
+			Assert.Null(client.GetIconStream("resx:unknown").Result);
 		}
 
 		[Fact]
