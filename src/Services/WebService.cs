@@ -50,7 +50,7 @@ namespace WcfServiceLibrary.Services
 			return url.ToString();
 		}
 
-		private static string P(string[] path)
+		protected static string P(string[] path)
 		{
 			return String.Join("/", path);
 		}
