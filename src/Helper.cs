@@ -397,8 +397,11 @@ namespace WcfServiceLibrary
                 string text = null;
                 try
                 {
-                    byte[] data = ZoneramaLib.FileHelper.ReadStream(e.Response.GetResponseStream(), 0, 0).ToArray();
-                    text = Encoding.UTF8.GetString(data);
+                    using (e.Response)
+                    {
+                        byte[] data = ZoneramaLib.FileHelper.ReadStream(e.Response.GetResponseStream(), 0, 0).ToArray();
+                        text = Encoding.UTF8.GetString(data);
+                    }
                 }
                 catch
                 {

@@ -615,7 +615,7 @@ namespace WcfServiceLibrary
 				Item item = null;
 				Response<Item> respI = _get(path);
 				if (respI.Error != null)
-					return respI;
+					return (Response<Item>)OnResponse(respI, path);
 				item = respI.Result;
 				var response = GetService(path).UpdateImage(Helper.PathForService(path), rotateFlip, isAdobeRgb);
 				if (response.Error == null)
@@ -1061,7 +1061,7 @@ namespace WcfServiceLibrary
 						bytes = Helper.Download(id, null);
 						Helper.Lock(icons, delegate ()
 						{
-							icons.Add(id, bytes);
+							icons[id] = bytes;
 						});
 					}
 				}
