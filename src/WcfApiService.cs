@@ -38,7 +38,7 @@ namespace WcfServiceLibrary
 		public static ChangeList TRANS_Changes = new ChangeList();
 		public static ChangesPause ChangesPause = new ChangesPause();
 		static Dictionary<string, Byte[]> icons = new Dictionary<string, byte[]>();
-		public static bool OffineMode = false;
+		public static bool OfflineMode = false;
 
 		private string culture = "cs-CZ";
 		private Logger Log = new Logger();
@@ -1166,7 +1166,7 @@ namespace WcfServiceLibrary
 
 		public void SetOfflineMode(bool value)
 		{
-			OffineMode = value;
+			OfflineMode = value;
 		}
 
 		public Response Init(string culture, string accessToken, string deviceId, string logId, bool develop)

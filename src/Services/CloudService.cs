@@ -15,7 +15,7 @@ namespace WcfServiceLibrary.Services
 		/// </summary>
 		public static void CheckNetworkErrors()
 		{
-			if (WcfApiService.OffineMode)
+			if (WcfApiService.OfflineMode)
 				throw new ResponseException(new Response { Error = new Error { Code = ErrorCode.NetworkError, Message = "Offline mode." } });
 		}
 	}
