@@ -446,7 +446,7 @@ namespace WcfServiceLibrary
         public static void Lock(object obj, Action action)
         {
             // If the monitor is not free within 3 s, the action still runs, but without the lock.
-            var t = obj.GetType().Name; int timeout = 3000;
+            int timeout = 3000;
             if (System.Threading.Monitor.TryEnter(obj, timeout))
             {
                 try
@@ -460,7 +460,7 @@ namespace WcfServiceLibrary
             }
             else
             {
-                Console.WriteLine(String.Format("!!! Lock {0} timeout !!!", t));
+                Console.WriteLine(String.Format("!!! Lock {0} timeout !!!", obj.GetType().Name));
                 action();
             }
 		}

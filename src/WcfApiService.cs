@@ -283,13 +283,13 @@ namespace WcfServiceLibrary
 
 		public void RefreshAuthorization()
 		{
-			OnExecuting(String.Format("RefreshAuthorization()"));
+			OnExecuting("RefreshAuthorization()");
 			Helper.Lock(RequireAuthorization, delegate ()
 			{
 				RequireAuthorization[zaid] = DateTime.Now;
 			});
 			Changes.Add(null, ItemType.Folder, ChangeType.UnknownAll);
-			OnExecuted(String.Format("=OK()"));
+			OnExecuted("=OK()");
 		}
 
 		public Response<Item> Get(string[] path)
@@ -318,11 +318,10 @@ namespace WcfServiceLibrary
 				else
 					return (Response<Item>)new Response { Result = service };
 			}
-			Item i = null;
 			IService service1 = GetService(path);
 			if (!service1.Transaction.HasValue || service1.Transaction != TransType.Pessimistic)
 			{
-				i = Cache.Get(culture, path);
+				Item i = Cache.Get(culture, path);
 				if (i != null)
 					return new Response<Item> { Result = i };
 			}
@@ -452,7 +451,7 @@ namespace WcfServiceLibrary
 		{
 			OnExecuting(String.Format("RemoveFromCache({0})", Helper.FormatPath(path)));
 			Cache.Remove(path);
-			OnExecuted(String.Format("=OK()"));
+			OnExecuted("=OK()");
 		}
 
 		public void Changes_Add(string[] path, ItemType itemType, ChangeType changeType, DateTime? dateTime = null)
@@ -612,11 +611,10 @@ namespace WcfServiceLibrary
 			try
 			{
 				OnExecuting(String.Format("UpdateImage(path:{0}, rotateFlip:{1}, isAdobeRgb:{2})", Helper.FormatPath(path), rotateFlip, isAdobeRgb));
-				Item item = null;
 				Response<Item> respI = _get(path);
 				if (respI.Error != null)
 					return (Response<Item>)OnResponse(respI, path);
-				item = respI.Result;
+				Item item = respI.Result;
 				var response = GetService(path).UpdateImage(Helper.PathForService(path), rotateFlip, isAdobeRgb);
 				if (response.Error == null)
 				{
@@ -822,7 +820,7 @@ namespace WcfServiceLibrary
 				using (var pipeStream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
 				{
 					pipeStream.Connect();
-					var response = GetService(path).UpdateImage(Helper.PathForService(path), (Stream)new PipeStream(pipeStream));
+					var response = GetService(path).UpdateImage(Helper.PathForService(path), new PipeStream(pipeStream));
 					if (response.Error == null)
 					{
 						Changes_Add(path, ItemType.File, ChangeType.UpdateImage);
@@ -956,10 +954,10 @@ namespace WcfServiceLibrary
 
 		protected ItemType GetItemType(string[] path)
 		{
-			var rr = _get(path);
-			if (rr.Error != null)
-				throw new ResponseException(rr);
-			return rr.Result.Type;
+			var response = _get(path);
+			if (response.Error != null)
+				throw new ResponseException(response);
+			return response.Result.Type;
 		}
 
 		public Response<Item> Copy(string[] src, string[] dst)
