@@ -193,16 +193,15 @@ namespace WcfServiceLibrary
 				if (responseError == null)
 					responseError = Response.UnknownError(error);
 
-				response = OnResponse(responseError, path);
-				return response;
+				return OnResponse(responseError, path);
 			}
-			catch (Exception ic)
+			catch (Exception error2)
 			{
 				try
 				{
 					return Response.UnknownError(
-						String.Format("Error1:{0}\r\n\r\nError2:{1}", error.Message, ic.Message),
-						String.Format("Error1:{0}\r\n\r\nError2:{1}", error.ToString(), ic.ToString())
+						String.Format("Error1:{0}\r\n\r\nError2:{1}", error.Message, error2.Message),
+						String.Format("Error1:{0}\r\n\r\nError2:{1}", error.ToString(), error2.ToString())
 						);
 				}
 				catch
