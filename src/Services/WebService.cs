@@ -50,11 +50,6 @@ namespace WcfServiceLibrary.Services
 			return url.ToString();
 		}
 
-		protected static string JoinPath(string[] path)
-		{
-			return String.Join("/", path);
-		}
-
 		private static Response<T> Parse<T>(byte[] data)
 		{
 			return JsonConvert.DeserializeObject<Response<T>>(Encoding.UTF8.GetString(data));
@@ -99,12 +94,12 @@ namespace WcfServiceLibrary.Services
 
 		public Response<Item> Get(string[] path)
 		{
-			return Call<Item>("get", "path", JoinPath(path));
+			return Call<Item>("get", "path", Helper.FormatPath(path));
 		}
 
 		public Response<Item[]> Enum(string[] path, ItemType filter)
 		{
-			return Call<Item[]>("enum", "path", JoinPath(path), "filter", ((int)filter).ToString());
+			return Call<Item[]>("enum", "path", Helper.FormatPath(path), "filter", ((int)filter).ToString());
 		}
 
 		public Response<Item[]> Find(string[] path, string name, ItemType filter)
@@ -122,82 +117,82 @@ namespace WcfServiceLibrary.Services
 
 		public Response<Item> CreateFolder(string[] path, string name)
 		{
-			return Post<Item>("folder", null, "path", JoinPath(path), "name", name);
+			return Post<Item>("folder", null, "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response<Item> CreateFile(string[] path, string name, Stream stream)
 		{
-			return Upload<Item>(stream, "file", "path", JoinPath(path), "name", name);
+			return Upload<Item>(stream, "file", "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response Delete(string[] path)
 		{
-			return Post<object>("delete", null, "path", JoinPath(path));
+			return Post<object>("delete", null, "path", Helper.FormatPath(path));
 		}
 
 		public Response SortByKey(string[] path, string key, bool descOrNewToBegin)
 		{
-			return Post<object>("sort", null, "path", JoinPath(path), "key", key, "desc", descOrNewToBegin.ToString());
+			return Post<object>("sort", null, "path", Helper.FormatPath(path), "key", key, "desc", descOrNewToBegin.ToString());
 		}
 
 		public Response SortCustom(string[] path, string[] id)
 		{
-			return Post<object>("sortcustom", null, "path", JoinPath(path), "id", JoinPath(id));
+			return Post<object>("sortcustom", null, "path", Helper.FormatPath(path), "id", Helper.FormatPath(id));
 		}
 
 		public Response Rename(string[] path, string name)
 		{
-			return Post<object>("rename", null, "path", JoinPath(path), "name", name);
+			return Post<object>("rename", null, "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response UpdateMetadata(string[] path, string name, string jsonValue)
 		{
-			return Post<object>("metadata", Encoding.UTF8.GetBytes(jsonValue ?? ""), "path", JoinPath(path), "name", name);
+			return Post<object>("metadata", Encoding.UTF8.GetBytes(jsonValue ?? ""), "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response<string> GetMetadata(string[] path, string name)
 		{
-			return Call<string>("metadata", "path", JoinPath(path), "name", name);
+			return Call<string>("metadata", "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response<Item> UpdateImage(string[] path, RotateFlipType rotateFlip, bool isAdobeRgb)
 		{
-			return Post<Item>("rotate", null, "path", JoinPath(path), "flip", rotateFlip.ToString(), "adobergb", isAdobeRgb.ToString());
+			return Post<Item>("rotate", null, "path", Helper.FormatPath(path), "flip", rotateFlip.ToString(), "adobergb", isAdobeRgb.ToString());
 		}
 
 		public Response UpdateImage(string[] path, Stream stream)
 		{
-			return Upload<object>(stream, "image", "path", JoinPath(path));
+			return Upload<object>(stream, "image", "path", Helper.FormatPath(path));
 		}
 
 		public Response DeleteImage(string[] path)
 		{
-			return Post<object>("deleteimage", null, "path", JoinPath(path));
+			return Post<object>("deleteimage", null, "path", Helper.FormatPath(path));
 		}
 
 		public Response UpdateFileStream(string[] path, Stream stream, string streamName)
 		{
-			return Upload<object>(stream, "stream", "path", JoinPath(path), "name", streamName);
+			return Upload<object>(stream, "stream", "path", Helper.FormatPath(path), "name", streamName);
 		}
 
 		public Response<Stream> GetFileStream(string[] path, string name)
 		{
-			return OpenStream("stream", "path", JoinPath(path), "name", name);
+			return OpenStream("stream", "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response DeleteAltStream(string[] path, string name)
 		{
-			return Post<object>("deletestream", null, "path", JoinPath(path), "name", name);
+			return Post<object>("deletestream", null, "path", Helper.FormatPath(path), "name", name);
 		}
 
 		public Response DeleteAllStreams(string[] path)
 		{
-			return Post<object>("deletestream", null, "path", JoinPath(path), "name", "");
+			return Post<object>("deletestream", null, "path", Helper.FormatPath(path), "name", "");
 		}
 
 		public Response<Stream> GetImage(string[] path, int maxWidth, int maxHeight)
 		{
-			return OpenStream("image", "path", JoinPath(path), "width", maxWidth.ToString(), "height", maxHeight.ToString());
+			return OpenStream("image", "path", Helper.FormatPath(path), "width", maxWidth.ToString(), "height", maxHeight.ToString());
 		}
 
 		/// <summary>
@@ -227,12 +222,12 @@ namespace WcfServiceLibrary.Services
 
 		public Response<Item> Copy(string[] src, string[] dst)
 		{
-			return Post<Item>("copy", null, "src", JoinPath(src), "dst", JoinPath(dst));
+			return Post<Item>("copy", null, "src", Helper.FormatPath(src), "dst", Helper.FormatPath(dst));
 		}
 
 		public Response<Item> Move(string[] src, string[] dst)
 		{
-			return Post<Item>("move", null, "src", JoinPath(src), "dst", JoinPath(dst));
+			return Post<Item>("move", null, "src", Helper.FormatPath(src), "dst", Helper.FormatPath(dst));
 		}
 
 		public Response BeginTrans(TransType type)
@@ -257,7 +252,7 @@ namespace WcfServiceLibrary.Services
 
 		public Response<Video> GetVideo(string[] path)
 		{
-			return Call<Video>("video", "path", JoinPath(path));
+			return Call<Video>("video", "path", Helper.FormatPath(path));
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace WcfServiceLibrary.Services
 		{
 			if (name != "UpdateAlbumCover")
 				return base.CallCustomOp(path, name, changes);
-			var response = Post<Item>("op", null, "path", JoinPath(path), "name", name);
+			var response = Post<Item>("op", null, "path", Helper.FormatPath(path), "name", name);
 			if (response.IsOK)
 				changes.Add(Helper.PathInsert(Helper.PathParent(path), "znrm"), ItemType.Folder, ChangeType.UpdateImage);
 			return response;
